@@ -177,7 +177,8 @@ int SignerSignEx(DWORD flags, SIGNER_SUBJECT_INFO *subject, SIGNER_CERT *signerC
 	else {
 		snprintf(certPath, sizeof certPath, "%s/cert.pem", folder);
 		FILE *pem = fopen(certPath, "w");
-		if (!pem || !PEM_write_X509(pem, cert) || fclose(pem))
+		int written = pem && PEM_write_X509(pem, cert);
+		if ((pem && fclose(pem)) || !written)
 			hr = E_FAIL;
 		else {
 			const char *args[] = { "sign", "-h", "sha1", "-certs", certPath, "-key", key, NULL };
