@@ -184,14 +184,14 @@ namespace SignToolLibrary
 		}
 
 		/// <summary>
-		/// Fixes the hash algorithm to SHA-1 and requests no extra authenticated or unauthenticated
+		/// Fixes the hash algorithm to SHA-256 and requests no extra authenticated or unauthenticated
 		/// attributes.
 		/// </summary>
 		static IntPtr CreateSignerSignatureInfo()
 		{
 			var signatureInfo = new SafeNativeMethods.SIGNER_SIGNATURE_INFO();
 			signatureInfo.cbSize = (uint)Marshal.SizeOf(typeof(SafeNativeMethods.SIGNER_SIGNATURE_INFO));
-			signatureInfo.algidHash = SafeNativeMethods.ALG_ID.CALG_SHA_1;
+			signatureInfo.algidHash = SafeNativeMethods.ALG_ID.CALG_SHA_256;
 			signatureInfo.dwAttrChoice = SafeNativeMethods.SIGNER_NO_ATTR;
 			signatureInfo.pAttrAuthCode = IntPtr.Zero;
 			signatureInfo.psAuthenticated = IntPtr.Zero;

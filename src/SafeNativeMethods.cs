@@ -63,6 +63,7 @@ namespace SignToolLibrary
 		public class ALG_ID
 		{
 			public const uint CALG_SHA_1 = 32772;
+			public const uint CALG_SHA_256 = 32780;
 		}
 
 		#endregion flags

@@ -28,7 +28,7 @@
 typedef uint32_t DWORD;
 typedef uint16_t WCHAR;
 
-#define CALG_SHA_1 32772
+#define CALG_SHA_256 32780
 #define E_FAIL ((int)0x80004005)
 #define HRESULT_FILE_NOT_FOUND ((int)0x80070002)
 #define NTE_BAD_ALGID ((int)0x80090008)
@@ -170,7 +170,7 @@ int SignerSignEx(DWORD flags, SIGNER_SUBJECT_INFO *subject, SIGNER_CERT *signerC
 		hr = HRESULT_FILE_NOT_FOUND;
 	else if (!(key = find_key(cert)))
 		hr = NTE_BAD_KEYSET;
-	else if (signature->algidHash != CALG_SHA_1)
+	else if (signature->algidHash != CALG_SHA_256)
 		hr = NTE_BAD_ALGID;
 	else if (!make_folder(folder))
 		hr = E_FAIL;
@@ -181,7 +181,7 @@ int SignerSignEx(DWORD flags, SIGNER_SUBJECT_INFO *subject, SIGNER_CERT *signerC
 		if ((pem && fclose(pem)) || !written)
 			hr = E_FAIL;
 		else {
-			const char *args[] = { "sign", "-h", "sha1", "-certs", certPath, "-key", key, NULL };
+			const char *args[] = { "sign", "-h", "sha256", "-certs", certPath, "-key", key, NULL };
 			if (!osslsigncode(folder, file, args))
 				hr = TRUST_E_SUBJECT_FORM_UNKNOWN;
 		}

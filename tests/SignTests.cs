@@ -93,7 +93,7 @@ namespace SignToolLibrary.Tests
 
 			string report = Run("osslsigncode", "verify -CAfile cert.pem -in signed.exe", certificate.Folder);
 			Assert.Contains("Subject: /CN=SignToolLibraryTest", report);
-			Assert.Contains("Message digest algorithm: SHA1", report);
+			Assert.Contains("Message digest algorithm: SHA256", report);
 			Assert.Contains("Signature verification: ok", report);
 		}
 
