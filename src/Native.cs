@@ -93,25 +93,40 @@ namespace SignToolLibrary
             finally
             {
                 // Only pointers that were actually assigned are passed to DestroyStructure, with
-                // the same struct type used when each was written.
+                // the same struct type used when each was written; then the blocks they point to,
+                // and each block itself, are freed.
                 if (pSignerCert != IntPtr.Zero)
                 {
+                    var signerCert = (SafeNativeMethods.SIGNER_CERT)Marshal.PtrToStructure(pSignerCert, typeof(SafeNativeMethods.SIGNER_CERT));
+                    Marshal.FreeHGlobal(signerCert.Union1.pCertStoreInfo);
                     Marshal.DestroyStructure(pSignerCert, typeof(SafeNativeMethods.SIGNER_CERT));
+                    Marshal.FreeHGlobal(pSignerCert);
                 }
 
                 if (pSubjectInfo != IntPtr.Zero)
                 {
+                    var subjectInfo = (SafeNativeMethods.SIGNER_SUBJECT_INFO)Marshal.PtrToStructure(pSubjectInfo, typeof(SafeNativeMethods.SIGNER_SUBJECT_INFO));
+                    var signerFile = (SafeNativeMethods.SIGNER_FILE_INFO)Marshal.PtrToStructure(subjectInfo.Union1.pSignerFileInfo, typeof(SafeNativeMethods.SIGNER_FILE_INFO));
+                    Marshal.FreeHGlobal(signerFile.pwszFileName);
+                    Marshal.FreeHGlobal(subjectInfo.Union1.pSignerFileInfo);
+                    Marshal.FreeHGlobal(subjectInfo.pdwIndex);
                     Marshal.DestroyStructure(pSubjectInfo, typeof(SafeNativeMethods.SIGNER_SUBJECT_INFO));
+                    Marshal.FreeHGlobal(pSubjectInfo);
                 }
 
                 if (pSignatureInfo != IntPtr.Zero)
                 {
                     Marshal.DestroyStructure(pSignatureInfo, typeof(SafeNativeMethods.SIGNER_SIGNATURE_INFO));
+                    Marshal.FreeHGlobal(pSignatureInfo);
                 }
 
                 if (pProviderInfo != IntPtr.Zero)
                 {
+                    var providerInfo = (SafeNativeMethods.SIGNER_PROVIDER_INFO)Marshal.PtrToStructure(pProviderInfo, typeof(SafeNativeMethods.SIGNER_PROVIDER_INFO));
+                    Marshal.FreeHGlobal(providerInfo.pwszProviderName);
+                    Marshal.FreeHGlobal(providerInfo.Union1.pwszKeyContainer);
                     Marshal.DestroyStructure(pProviderInfo, typeof(SafeNativeMethods.SIGNER_PROVIDER_INFO));
+                    Marshal.FreeHGlobal(pProviderInfo);
                 }
             }
         }
