@@ -146,11 +146,10 @@ namespace SignToolLibrary
 			// This choice tells the native side to read the union as pSignerFileInfo, not as blob
 			// info.
 			subjectInfo.dwSubjectChoice = SafeNativeMethods.SIGNER_SUBJECT_FILE;
-			IntPtr pFileName = Marshal.StringToHGlobalUni(pathToAssembly);
 
 			var signerFile = new SafeNativeMethods.SIGNER_FILE_INFO();
 			signerFile.cbSize = (uint)Marshal.SizeOf(typeof(SafeNativeMethods.SIGNER_FILE_INFO));
-			signerFile.pwszFileName = pFileName;
+			signerFile.pwszFileName = Marshal.StringToHGlobalUni(pathToAssembly);
 			// No file handle is supplied, so the file is identified only by its path.
 			signerFile.hFile = IntPtr.Zero;
 
